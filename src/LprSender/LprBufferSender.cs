@@ -95,12 +95,12 @@ namespace LprSender
                 throw new OperationCanceledException($"Cancelled when connecting to endpoint [{ipAddress}:{portNumber}].{(cancel.IsCanceled ? "" : " Network operation timeout expired")}");
             }
 
+            await connect.ConfigureAwait(false);
             this.outputStream = tcpClient.GetStream();
             cancellationToken.Register(() =>
                             {
                                 this.outputStream.Close();             
                             },false);
-            await connect.ConfigureAwait(false);
         }
 
         public async Task CopyFile(System.IO.Stream inputStream, long dataLength)

@@ -92,6 +92,16 @@ namespace LprSender.Tests
         }
 
         [Fact]
+        public async Task Send_ToPortWithoutListener_ThrowsSocketException()
+        {
+            int port;
+            using (var peer = new LpdPeer())
+                port = peer.Port;
+
+            await Assert.ThrowsAsync<SocketException>(() => SendText(port));
+        }
+
+        [Fact]
         public async Task HostName_IsTheServerNameGiven_AndMustResolve()
         {
             using (var peer = new LpdPeer(LprBufferSender.ParseIpAddress("localhost")))
