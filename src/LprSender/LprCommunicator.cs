@@ -56,7 +56,7 @@ namespace LprSender
                 {
                     if (totalBytesRead < dataLength)
                     {
-                        continue;
+                        throw new System.IO.EndOfStreamException($"Input stream ended after {totalBytesRead} of {dataLength} bytes");
                     }
                     break;
                 }

@@ -37,6 +37,15 @@ namespace LprSender.Tests
                              + $"\u000314 dfA000{host}\nline 1\nline 2\n\0";
                 Assert.Equal(Encoding.UTF8.GetBytes(expected), await serving);
             }
+
+            // A stream that ends before the length given fails instead of waiting for more.
+            using (var peer = new LpdPeer())
+            using (var cancellation = new CancellationTokenSource(5000))
+            {
+                _ = peer.Serve();
+                await Assert.ThrowsAsync<EndOfStreamException>(() => new LprSender("127.0.0.1", peer.Port)
+                    .Send("alice", "raw", "job", "job", new MemoryStream(new byte[4]), 5, cancellation.Token));
+            }
         }
 
         [Fact]
