@@ -12,11 +12,11 @@ namespace LprSender.Tests
 {
     public class LprSenderTests
     {
-        private static Task SendText(int port, string queue = "raw", string server = "127.0.0.1", double timeout = 30000, CancellationToken token = default)
+        private static Task SendText(int port, string queue = "raw", string server = "127.0.0.1", double timeout = 30000, CancellationToken token = default, long length = 4)
         {
             var data = Encoding.ASCII.GetBytes("data");
             return new LprSender(server, port, networkOperationTimeoutInMiliSeconds: timeout)
-                .Send("alice", queue, "job", "job", new MemoryStream(data), data.Length, token);
+                .Send("alice", queue, "job", "job", new MemoryStream(data), length, token);
         }
 
         [Fact]
@@ -43,8 +43,7 @@ namespace LprSender.Tests
             using (var cancellation = new CancellationTokenSource(5000))
             {
                 _ = peer.Serve();
-                await Assert.ThrowsAsync<EndOfStreamException>(() => new LprSender("127.0.0.1", peer.Port)
-                    .Send("alice", "raw", "job", "job", new MemoryStream(new byte[4]), 5, cancellation.Token));
+                await Assert.ThrowsAsync<EndOfStreamException>(() => SendText(peer.Port, token: cancellation.Token, length: 5));
             }
         }
 
