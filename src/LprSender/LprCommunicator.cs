@@ -135,12 +135,12 @@ namespace LprSender
         {
             var hostnameCommand = FormatLprCommand("H", hostName);
             var usernameCommand = userName != null ? FormatLprCommand("P", userName) : string.Empty;
-            var infoDataCommand = FormatLprCommand("f", "dfA" + jobSequence + hostName);
+            var printFormattedFileCommand = FormatLprCommand("f", "dfA" + jobSequence + hostName);
             var deleteDataFileCommand = FormatLprCommand("U", "dfA" + jobSequence + hostName);
             var documentNameCommand = fileName != null ? FormatLprCommand("N", fileName) : string.Empty;
             var titleCommand = title != null ? FormatLprCommand("T", title) : string.Empty;
 
-            return hostnameCommand + usernameCommand + infoDataCommand + deleteDataFileCommand + documentNameCommand + titleCommand;
+            return hostnameCommand + usernameCommand + printFormattedFileCommand + deleteDataFileCommand + documentNameCommand + titleCommand;
         }
         
         public async Task BeginLprDataStream(PrintJob printJob)
