@@ -12,11 +12,11 @@ namespace LprSender.Tests
 {
     public class LprSenderTests
     {
-        private static Task SendText(int port, string queue = "raw", string server = "127.0.0.1", double timeout = 30000, CancellationToken token = default, long length = 4)
+        private static Task SendText(int port, string queue = "raw", string server = "127.0.0.1", double timeout = 30000, CancellationToken token = default, long? length = null)
         {
             var data = Encoding.ASCII.GetBytes("data");
             return new LprSender(server, port, networkOperationTimeoutInMiliSeconds: timeout)
-                .Send("alice", queue, "job", "job", new MemoryStream(data), length, token);
+                .Send("alice", queue, "job", "job", new MemoryStream(data), length ?? data.Length, token);
         }
 
         [Fact]
